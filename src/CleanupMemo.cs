@@ -9,6 +9,8 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Code = Mono.Cecil.Cil.Code;
+using OpCodes = System.Reflection.Emit.OpCodes;
 
 namespace UpgradeLagFix
 {

@@ -285,7 +285,7 @@ internal static class StackingMemo
 
     // Both memos must report the gear's list as already prepared and cleaned.
     private static bool IsClean(object gd, List<PlayerData.UpgradeEquipData> ups, PlayerData pd)
-        => PrepareMemo.IsClean(gd, ups, pd) && CleanupMemo.IsClean(gd, pd);
+        => PrepareMemo.IsClean((PlayerData.GearData)gd, ups, pd) && CleanupMemo.IsClean((PlayerData.GearData)gd, pd);
 
     private static bool Build(Table t, List<PlayerData.UpgradeEquipData> ups)
     {
@@ -331,8 +331,8 @@ internal static class StackingMemo
         // The prefixed original would have bumped _version once. Bumping it here keeps other
         // caches and enumerators that key on the version behaving as if it had run.
         int ver = ++_versionRef(ups);
-        PrepareMemo.AdvanceVersion(st.Gd, ver);
-        CleanupMemo.AdvanceUpsVersion(st.Gd, ver);
+        PrepareMemo.AdvanceVersion((PlayerData.GearData)st.Gd, ver);
+        CleanupMemo.AdvanceUpsVersion((PlayerData.GearData)st.Gd, ver);
         // The table is re-keyed to the new version so the next call still matches without a
         // rebuild.
         if (Tables.TryGetValue(st.Gd, out var t0))
