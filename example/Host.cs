@@ -28,7 +28,7 @@ public static class Host
         Application.Quit();
     }
 
-    public static void Start()
+    public static Plugin Start()
     {
         PlayerData.Instance = new PlayerData();
         var gear = new UpgradableGear[]
@@ -40,7 +40,7 @@ public static class Host
         character.UtilityItem = new GameObject("Utility Item");
         Global.Instance = new Global { Characters = new[] { character }, info = new GearInfo { ID = 0, Name = "Global" } };
         Pigeon.Movement.Player.LocalPlayer = new Pigeon.Movement.Player { Gear = gear, Character = character };
-        new GameObject(Plugin.Name).AddComponent<Plugin>();
+        return new GameObject(Plugin.Name).AddComponent<Plugin>();
     }
 
     static UpgradableGear Add<T>(int id) where T : UpgradableGear, new()

@@ -28,12 +28,16 @@ public class PlayerData
     public static GearData GetGearData(IUpgradable gear)
         => Instance.collectedGear.TryGetValue(gear.Info.ID, out GearData gd) ? gd : null;
 
-    /// <summary>The player collects a new instance of the upgrade for the gear.</summary>
+    /// <summary>The player collects a new instance of the upgrade for the gear; a gear's upgrades stay in name order.</summary>
     public UpgradeInstance CollectUpgrade(IUpgradable gear, Upgrade upgrade)
     {
         if (!data.TryGetValue(gear.Info.ID, out List<UpgradeInfo> infos)) data[gear.Info.ID] = infos = new List<UpgradeInfo>();
         UpgradeInfo info = infos.Find(i => i.Upgrade == upgrade);
-        if (info == null) infos.Add(info = new UpgradeInfo { Upgrade = upgrade });
+        if (info == null)
+        {
+            infos.Add(info = new UpgradeInfo { Upgrade = upgrade });
+            infos.Sort();
+        }
         var instance = new UpgradeInstance(_nextID++, upgrade, gear.Info.ID);
         info.Instances.Add(instance);
         return instance;
@@ -112,10 +116,12 @@ public class PlayerData
     }
 }
 
-public class UpgradeInfo
+public class UpgradeInfo : IComparable<UpgradeInfo>
 {
     public Upgrade Upgrade;
     public List<UpgradeInstance> Instances = new List<UpgradeInstance>();
+
+    public int CompareTo(UpgradeInfo other) => string.CompareOrdinal(Upgrade?.name, other.Upgrade?.name);
 }
 
 public class UpgradeInstance
