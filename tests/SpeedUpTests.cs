@@ -102,7 +102,7 @@ public class SpeedUpTests
         {
             Run($"equip Gun {ids[2]} {ids[0]} {ids[1]}", "reapply", "reapply", $"scrap {ids[0]}", "reapply", "menu");
             Stats.Reset();
-            Run("setup Gun");
+            ((Gun)Host.Gear["Gun"]).Setup();
             Stack("Gun", ids[1]);
             Assert.True(Stats.VerifyChecks > 0 && Stats.CleanupVerifyChecks > 0 && Stats.PrepareVerifyChecks > 0);
             Assert.True(Stats.SortVerifyChecks > 0 && Stats.StackVerifyChecks > 0);
@@ -204,7 +204,7 @@ public class SpeedUpRuleTests
                 Assert.Equal(0, UpgradeProperty.GetAppliedCount(Host.Gear["MycoGear"], first, true));
             Assert.Equal(1, Stats.StackBuildFailed);
             Assert.Equal(0, Stats.StackFast);
-            Give("Wingsuit", "Flap");
+            PlayerData.Instance.CollectUpgrade(Host.Gear["Wingsuit"], new Upgrade { name = "Flap" });
             UpgradeProperty.GetAppliedCount(Host.Gear["MycoGear"], first, true);
             UpgradeProperty.GetAppliedCount(Host.Gear["MycoGear"], first, true);
             Assert.Equal(2, Stats.StackBuildFailed);
