@@ -17,25 +17,16 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.MinimumDependencyVersion = MinimumDependencyVersion;
-        }
-
-        public string DependencyGUID { get; }
-        public string MinimumDependencyVersion { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     /// <summary>The loader's folder: BepInEx/ in the working directory.</summary>

@@ -89,9 +89,7 @@ public class Menu
 
 public class OuroMission
 {
-    public int roomsCompleted;
-
-    public void OnRoomCompleted() => roomsCompleted++;
+    public void OnRoomCompleted() { }
 }
 
 public class Global : IUpgradable
@@ -133,12 +131,5 @@ public enum ModFlags
 [AttributeUsage(AttributeTargets.Class)]
 public class MycoModAttribute : Attribute
 {
-    public MycoModAttribute(string name = null, ModFlags flags = ModFlags.None)
-    {
-        Name = name;
-        Flags = flags;
-    }
-
-    public string Name { get; }
-    public ModFlags Flags { get; }
+    public MycoModAttribute(string name = null, ModFlags flags = ModFlags.None) { }
 }
