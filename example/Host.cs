@@ -88,8 +88,9 @@ public static class Host
                 equipped.AddRange(ids);
                 break;
             case "scrap":
-                PlayerData.Instance.DestroyUpgrade(Instance(w[1]));
-                Instances.Remove(int.Parse(w[1]));
+                UpgradeInstance scrapped = Instance(w[1]);
+                PlayerData.Instance.DestroyUpgrade(scrapped);
+                Instances.Remove(scrapped.InstanceID);
                 break;
             case "setup": Gear[w[1]].GetType().GetMethod("Setup").Invoke(Gear[w[1]], null); break;
             case "reapply": GearUtil.ReapplyUpgrades(); break;

@@ -54,10 +54,8 @@ public class ProfilingTests
     {
         int id = Give("Throwable", "Fuse")[0];
         Run($"equip Throwable {id}");
-        UpgradeInstance instance = PlayerData.GetUpgradeInstanceFromID(id);
         Stats.Reset();
-        UpgradeProperty.GetStackingModifier(Host.Gear["Throwable"], instance, 0.1f, true, out _);
-        UpgradeProperty.GetAppliedCount(Host.Gear["Throwable"], instance, true);
+        Stack("Throwable", id);
         Assert.True(Stats.StackingCalls > 0 && Stats.AppliedCountCalls > 0 && Stats.StackingTicks > 0);
         Assert.True(Stats.EnumMoveNext > 0 && Stats.GearDataCleanup > 0 && Stats.LookupTicks > 0);
         Assert.Contains(", detailed)", Stats.Summary("stats"));

@@ -8,13 +8,6 @@ public class SpeedUpTests
 {
     static UpgradeInstance Find(int id) => PlayerData.GetUpgradeInstanceFromID(id);
 
-    static (float Modifier, int PrevCount, int Applied) Stack(string gear, int id)
-    {
-        UpgradeInstance instance = Find(id);
-        float modifier = UpgradeProperty.GetStackingModifier(Host.Gear[gear], instance, 0.1f, true, out int prevCount);
-        return (modifier, prevCount, UpgradeProperty.GetAppliedCount(Host.Gear[gear], instance, true));
-    }
-
     [Fact]
     public void TheCacheAnswersWalksAndFindsAScrappedInstanceStale()
     {
