@@ -138,9 +138,9 @@ internal static class InstanceCache
     // indexed, remember it (Bypass) so it doesn't trigger a Rebuild on every lookup.
     public static void OnOriginalResult(int id, UpgradeInstance originalResult)
     {
-        // A null original result gives nothing to index. Bypass keeps an id that cannot be indexed
-        // from forcing a full rebuild on every lookup.
-        if (originalResult == null || Bypass.Contains(id)) return;
+        // A null original result gives nothing to index. Bypass and Duplicates keep an id that
+        // cannot be indexed from forcing a full rebuild on every lookup; a rebuild clears Bypass.
+        if (originalResult == null || Bypass.Contains(id) || Duplicates.Contains(id)) return;
         Rebuild();
         // The id can still be missing after the rebuild when it is a duplicate or lies beyond the
         // point where an incomplete scan stopped.

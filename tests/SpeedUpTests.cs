@@ -109,19 +109,21 @@ public class SpeedUpTests
 public class SpeedUpRuleTests
 {
     [Fact]
-    public void ADuplicateIdIsLeftToTheOriginalSearch()
+    public void DuplicateIdsAreLeftToTheOriginalSearchAfterOneRebuild()
     {
-        int id = Give("Throwable", "Twin")[0];
-        UpgradeInstance first = PlayerData.GetUpgradeInstanceFromID(id);
+        int[] ids = Give("Throwable", "Twin", 2);
+        UpgradeInstance[] first = ids.Select(id => PlayerData.GetUpgradeInstanceFromID(id)).ToArray();
         List<UpgradeInstance> instances = PlayerData.Instance.data[4].Single(i => i.Upgrade.name == "Twin").Instances;
-        instances.Add(new UpgradeInstance(id, first.Upgrade, 4));
+        instances.AddRange(ids.Select(id => new UpgradeInstance(id, first[0].Upgrade, 4)));
         InstanceCache.Clear();
         Stats.Reset();
-        Assert.Same(first, PlayerData.GetUpgradeInstanceFromID(id));
-        Assert.Same(first, PlayerData.GetUpgradeInstanceFromID(id));
-        Assert.Equal(1, InstanceCache.DuplicateCount);
+        for (int round = 0; round < 2; round++)
+            for (int i = 0; i < ids.Length; i++)
+                Assert.Same(first[i], PlayerData.GetUpgradeInstanceFromID(ids[i]));
+        Assert.Equal(2, InstanceCache.DuplicateCount);
         Assert.Equal(0, Stats.CacheHits);
-        instances.RemoveAt(1);
+        Assert.Equal(1, Stats.CacheRebuilds);
+        instances.RemoveRange(2, 2);
     }
 
     [Fact]
