@@ -99,9 +99,7 @@ public static class Host
                 while (coroutine.MoveNext()) { }
                 break;
             case "stack":
-                UpgradeInstance instance = Instance(w[2]);
-                float modifier = UpgradeProperty.GetStackingModifier(Gear[w[1]], instance, 0.1f, true, out int prevCount);
-                int applied = UpgradeProperty.GetAppliedCount(Gear[w[1]], instance, true);
+                var (modifier, prevCount, applied) = Stack(w[1], Instance(w[2]));
                 Console.WriteLine($"stack {w[1]} #{w[2]}: modifier {modifier.ToString("R", CultureInfo.InvariantCulture)}, prevCount {prevCount}, applied count {applied}");
                 break;
             case "mods" when w.Length > 2:
@@ -116,6 +114,13 @@ public static class Host
                 Keyboard.current.Press(key);
                 break;
         }
+    }
+
+    /// <summary>What the `stack` command asks: the stacking modifier with its count, and the applied count.</summary>
+    public static (float Modifier, int PrevCount, int Applied) Stack(string gear, UpgradeInstance instance)
+    {
+        float modifier = UpgradeProperty.GetStackingModifier(Gear[gear], instance, 0.1f, true, out int prevCount);
+        return (modifier, prevCount, UpgradeProperty.GetAppliedCount(Gear[gear], instance, true));
     }
 
     static UpgradeInstance Instance(string id)

@@ -68,13 +68,9 @@ public sealed class Session : ITestCollectionOrderer
         return ids;
     }
 
-    /// <summary>What the `stack` command asks: the stacking modifier with its count, and the applied count.</summary>
+    /// <summary>The `stack` command's question for the instance with the id.</summary>
     public static (float Modifier, int PrevCount, int Applied) Stack(string gear, int id)
-    {
-        UpgradeInstance instance = PlayerData.GetUpgradeInstanceFromID(id);
-        float modifier = UpgradeProperty.GetStackingModifier(Host.Gear[gear], instance, 0.1f, true, out int prevCount);
-        return (modifier, prevCount, UpgradeProperty.GetAppliedCount(Host.Gear[gear], instance, true));
-    }
+        => Host.Stack(gear, PlayerData.GetUpgradeInstanceFromID(id));
 
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
         => collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
