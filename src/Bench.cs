@@ -37,8 +37,7 @@ namespace UpgradeLagFix
                 return;
             }
 
-            // infos is filled through the out parameter. allInstances takes the return value.
-            int infos, allInstances = CountAllInstances(out infos);
+            int allInstances = CountAllInstances(out int infos);
             log.LogInfo("[bench] start. upgrade types in data: " + infos +
                 ", instances (U): " + allInstances + ", cleanup-skip available: " +
                 CleanupMemo.Available + " (per-walk times below)");
