@@ -531,26 +531,26 @@ namespace UpgradeLagFix
                 _firstInfo.Clear();
                 for (int i = 0; i < n; i++)
                 {
-                    var kvp = before[i];
-                    if (kvp == null) return false;
-                    var u = kvp.Upgrade;
+                    var info = before[i];
+                    if (info == null) return false;
+                    var u = info.Upgrade;
                     if (u == null) return false;
                     // Only the first UpgradeInfo per Upgrade in the input order is recorded.
-                    if (!_firstInfo.ContainsKey(u)) _firstInfo.Add(u, kvp);
+                    if (!_firstInfo.ContainsKey(u)) _firstInfo.Add(u, info);
                 }
                 // Each after-element's Upgrade must map to that same element,
                 // and every Upgrade must be claimed.
                 int claimed = 0;
                 for (int i = 0; i < n; i++)
                 {
-                    var kvp = after[i];
+                    var info = after[i];
                     // A null element throws NullReferenceException, which the catch turns into
                     // false.
-                    var u = kvp.Upgrade;
+                    var u = info.Upgrade;
                     if (u == null || !_firstInfo.TryGetValue(u, out var first)) return false;
                     if (first != null)
                     {
-                        if (!ReferenceEquals(first, kvp)) return false;
+                        if (!ReferenceEquals(first, info)) return false;
                         // Null marks the Upgrade as claimed. Later entries for the same Upgrade
                         // are then accepted without comparison. For example, [A1, B, A2] sorted to
                         // [B, A1, A2] passes this loop, but [A2, B, A1] fails because A2 comes
