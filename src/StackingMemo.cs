@@ -197,9 +197,9 @@ internal static class StackingMemo
         {
             var go = mb.gameObject;
             Character[] chars = Global.Instance.Characters;
-            for (int mi = 0; mi < chars.Length; mi++)
-                if ((object)go == (object)chars[mi].UtilityItem)
-                    walk = chars[mi];
+            for (int i = 0; i < chars.Length; i++)
+                if ((object)go == (object)chars[i].UtilityItem)
+                    walk = chars[i];
         }
         else if ((object)walk == (object)Global.Instance)
         {
@@ -335,8 +335,8 @@ internal static class StackingMemo
         CleanupMemo.AdvanceUpsVersion((PlayerData.GearData)st.Gd, ver);
         // The table is re-keyed to the new version so the next call still matches without a
         // rebuild.
-        if (Tables.TryGetValue(st.Gd, out var t0))
-            t0.Version = ver;
+        if (Tables.TryGetValue(st.Gd, out var table))
+            table.Version = ver;
         Stats.StackFast++;
         st.Track = false;   // suppress the finalizer's normal bookkeeping
     }
@@ -379,8 +379,8 @@ internal static class StackingMemo
         }
         catch
         {
-            if (st.Gd != null && Tables.TryGetValue(st.Gd, out var tt))
-                tt.Invalidate();
+            if (st.Gd != null && Tables.TryGetValue(st.Gd, out var table))
+                table.Invalidate();
         }
     }
 
@@ -403,7 +403,7 @@ internal static class StackingMemo
     private sealed class RefEq<T> : IEqualityComparer<T> where T : class
     {
         public static readonly RefEq<T> Instance = new();
-        public bool Equals(T a, T b) => (object)a == (object)b;
+        public bool Equals(T a, T b) => ReferenceEquals(a, b);
         public int GetHashCode(T o) => RuntimeHelpers.GetHashCode(o);
     }
 
