@@ -34,7 +34,7 @@ public class CacheFaultTests
             Assert.Single(log.Split('\n'), l => l.Contains("Cache disabled after an unexpected error"));
             Assert.False(_armed);
         }
-        finally { harmony.UnpatchAll(harmony.Id); }
+        finally { harmony.UnpatchSelf(); }
         Stats.Reset();
         Assert.Same(instance, PlayerData.GetUpgradeInstanceFromID(id));
         Assert.Equal(0, Stats.CacheHits);
